@@ -1,0 +1,28 @@
+namespace DalroVel.Automation;
+
+/// <summary>
+/// Maps the removal lock onto fragility and tool handling.
+/// </summary>
+public static class LogisticsRemovalPolicy
+{
+    public const int ProtectedFragility = 2;
+    public const int RemovableFragility = 0;
+
+    /// <summary>
+    /// A freshly placed object always starts unlocked, whatever was persisted.
+    /// </summary>
+    public static bool NormalizeLocked(bool newlyPlaced, bool persistedLocked)
+        => !newlyPlaced && persistedLocked;
+
+    public static int GetFragility(bool removalLocked)
+        => removalLocked ? ProtectedFragility : RemovableFragility;
+
+    /// <summary>
+    /// Any configuration change locks the hopper; no change leaves the lock as it was.
+    /// </summary>
+    public static bool ShouldLockAfterConfigurationChange(bool changed)
+        => changed;
+
+    public static bool ShouldRejectToolAction(bool removalLocked)
+        => removalLocked;
+}
