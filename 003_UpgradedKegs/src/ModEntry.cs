@@ -380,10 +380,10 @@ namespace UpgradedKegs
                 var data = asset.AsDictionary<string, MachineData>().Data;
                 // A keg that is not in the data leaves its variable null, and that tier is
                 // skipped.
-                data.TryGetValue("(BC)dtorgo.WelraRix.Machines_Keg-Copper", out MachineData coppermachine);
-                data.TryGetValue("(BC)dtorgo.WelraRix.Machines_Keg-Iron", out MachineData ironmachine);
-                data.TryGetValue("(BC)dtorgo.WelraRix.Machines_Keg-Gold", out MachineData goldmachine);
-                data.TryGetValue("(BC)dtorgo.WelraRix.Machines_Keg-Iridium", out MachineData iridiummachine);
+                data.TryGetValue("(BC)garnovex.WelraRix.Machines_Keg-Copper", out MachineData coppermachine);
+                data.TryGetValue("(BC)garnovex.WelraRix.Machines_Keg-Iron", out MachineData ironmachine);
+                data.TryGetValue("(BC)garnovex.WelraRix.Machines_Keg-Gold", out MachineData goldmachine);
+                data.TryGetValue("(BC)garnovex.WelraRix.Machines_Keg-Iridium", out MachineData iridiummachine);
 
                 // Increase cuts each rule's time by that percentage of itself. The multiply comes
                 // before the divide so small percentages aren't lost. Example: 1440 minutes at 25
@@ -457,7 +457,7 @@ namespace UpgradedKegs
                 // unscaled times.
                 if (Config.EnablePrismaticKegs)
                 {
-                    data.TryGetValue("(BC)dtorgo.WelraRix.Machines_Keg-Prismatic", out MachineData prismaticmachine);
+                    data.TryGetValue("(BC)garnovex.WelraRix.Machines_Keg-Prismatic", out MachineData prismaticmachine);
                     if (Config.IncreaseProcessingSpeed && prismaticmachine is not null)
                     {
                         foreach (MachineOutputRule outputRule in prismaticmachine.OutputRules)

@@ -63,8 +63,8 @@ namespace Pathoschild.Stardew.Automate.Framework
             // A newly placed router drops any removal lock that came with it; existing routers
             // keep their stored lock as normalized by the policy.
             if (newlyPlaced)
-                value.modData.Remove("exampledev.WelraRix/RemovalLocked");
-            value.modData.Remove("exampledev.WelraRix/RemovalAllowed");
+                value.modData.Remove(LogisticsSafetyContract.RemovalLockedKey);
+            value.modData.Remove(LogisticsSafetyContract.LegacyRemovalAllowedKey);
             // Routers are kept as big craftables and their fragility is derived from the lock
             // state every time they are initialized.
             value.bigCraftable.Value = true;
@@ -117,7 +117,7 @@ namespace Pathoschild.Stardew.Automate.Framework
             if (!TryGetRouter(location, tile, out Object router))
                 return false;
             InitializeRouter(location, tile, router);
-            long? ownerId = ItemRouterContract.ReadOwnerId(router.modData);
+            long ownerId = ItemRouterContract.ReadOwnerId(router.modData);
             if (!RelayEditPolicy.CanEdit(Game1.player.UniqueMultiplayerID, ownerId, Game1.MasterPlayer.UniqueMultiplayerID))
             {
                 Game1.showRedMessage("Only the router owner or host can change its settings.");
@@ -150,7 +150,7 @@ namespace Pathoschild.Stardew.Automate.Framework
             // unless its exact local/host target still resolves and remains editable.
             if (!Context.IsWorldReady || Game1.player.currentLocation != location || location.Objects.GetValueOrDefault(tile) != router)
                 return false;
-            long? owner = ItemRouterContract.ReadOwnerId(router.modData);
+            long owner = ItemRouterContract.ReadOwnerId(router.modData);
             if (!RelayEditPolicy.CanEdit(Game1.player.UniqueMultiplayerID, owner, Game1.MasterPlayer.UniqueMultiplayerID))
                 return false;
             // Without an instance id the host could not tell this router from a replacement on the
@@ -215,10 +215,10 @@ namespace Pathoschild.Stardew.Automate.Framework
         }
         private static string GetConfigurationFingerprint(Object router) => string.Join(
             '\n',
-            router.modData.GetValueOrDefault("exampledev.WelraRix/Router/Input"),
-            router.modData.GetValueOrDefault("exampledev.WelraRix/Router/DefaultOutput"),
-            router.modData.GetValueOrDefault("exampledev.WelraRix/Router/Rules"),
-            router.modData.GetValueOrDefault("exampledev.WelraRix/Router/CategoryRules"));
+            router.modData.GetValueOrDefault(ItemRouterContract.InputKey),
+            router.modData.GetValueOrDefault(ItemRouterContract.DefaultOutputKey),
+            router.modData.GetValueOrDefault(ItemRouterContract.RulesKey),
+            router.modData.GetValueOrDefault(ItemRouterContract.CategoryRulesKey));
         private static bool SetRemovalLocked(Object router, bool locked)
         {
             bool changed = LogisticsSafetyContract.IsRemovalLocked(router.modData) != locked;
@@ -401,7 +401,7 @@ namespace Pathoschild.Stardew.Automate.Framework
             // the object's owner, and the host when that is 0.
             if (location is FarmHouse { owner: not null } house)
                 return house.owner.UniqueMultiplayerID;
-            if (long.TryParse(location.modData.GetValueOrDefault("exampleauthor.QuantumFarm/OwnerId"), out long owner))
+            if (long.TryParse(location.modData.GetValueOrDefault("dortatro.QuantumFarm/OwnerId"), out long owner))
                 return owner;
             return router.owner.Value == 0 ? Game1.MasterPlayer.UniqueMultiplayerID : router.owner.Value;
         }

@@ -291,14 +291,14 @@ internal sealed class ItemRouterMenu : IClickableMenu
             : this.VisibleItems[this.ScrollIndex + row].Id;
         ItemRouterManager.RouterEditKind kind = this.ActiveTab == 0
             ? ItemRouterManager.RouterEditKind.CategoryRule
-            : ItemRouterManager.RouterEditKind.Rule;
+            : ItemRouterManager.RouterEditKind.ItemRule;
         Dictionary<string, RelayDirection> rules = this.ActiveTab == 0
             ? ItemRouterContract.ReadCategoryRules(this.Router.modData)
             : ItemRouterContract.ReadRules(this.Router.modData);
         // Choosing the direction that is already set clears the rule by sending None, so the same
         // tile works as an on/off toggle.
         int value = rules.TryGetValue(id, out RelayDirection current) && current == outputs[column]
-            ? (int)RelayDirection.None
+            ? -1
             : (int)outputs[column];
         this.Apply(kind, value, id);
     }

@@ -22,7 +22,7 @@ internal sealed class HostedAutomationModules
     /// </summary>
     private static readonly HostedModuleDefinition[] Definitions =
     {
-        new("RotatableHoppers", "RotatableHoppers.dll", "HopperAuthor.RotatableHoppers"),
+        new("RotatableHoppers", "RotatableHoppers.dll", "Lanlarex.RotatableHoppers"),
         new("UpgradedKegs", "UpgradedKegs.dll", "KegAuthor.UpgradedKegs")
     };
 
