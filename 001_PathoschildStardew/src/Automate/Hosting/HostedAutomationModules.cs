@@ -175,6 +175,7 @@ internal class ModuleHelperProxy : DispatchProxy
     /// <summary>Creates a module-scoped proxy around the parent mod's helper.</summary>
     public static IModHelper Create(IModHelper inner, string key, string legacyId, IManifest parentManifest, Func<string, Mod?> resolveModule)
     {
+        MigrateLegacyConfig(inner, key, legacyId);
         IModHelper result = Create<IModHelper, ModuleHelperProxy>();
         // DispatchProxy.Create returns a generated subclass of ModuleHelperProxy, so the cast
         // through object reaches the private fields.
@@ -273,6 +274,10 @@ internal class ModuleHelperProxy : DispatchProxy
 
     private object? WriteConfig(MethodInfo method, object value)
     {
+        // Writes where ReadConfig reads: "modules/<Key>/config.json" relative to the parent folder.
+        typeof(IDataHelper).GetMethod(nameof(IDataHelper.WriteJsonFile))!
+            .MakeGenericMethod(method.GetGenericArguments()[0])
+            .Invoke(Inner.Data, new[] { "modules/" + Key + "/config.json", value });
         return null;
     }
 }
