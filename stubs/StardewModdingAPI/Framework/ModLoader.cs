@@ -75,6 +75,7 @@ namespace StardewModdingAPI.Framework
         /// <summary>One game tick without a window: the game's logic, then the loader's tick.</summary>
         public void Tick()
         {
+            Game1.activeClickableMenu?.update(new GameTime());
             Game1.TickWorld();
             OnUpdateTicked();
         }
