@@ -12,6 +12,10 @@ namespace Pathoschild.Stardew.Automate.Framework;
 /// <summary>Scans a location into machine groups.</summary>
 internal class MachineGroupFactory
 {
+    /// <summary>The offsets of the tiles that touch a tile on a side, by the project's connection rule.</summary>
+    private static readonly Vector2[] Sides =
+        (from x in new[] { -1, 0, 1 } from y in new[] { -1, 0, 1 } where CardinalConnectionPolicy.IsCardinalStep(x, y) select new Vector2(x, y)).ToArray();
+
     private readonly IAutomationFactory Factory;
     private readonly Func<IDictionary<string, ModConfigMachine>> GetOverrides;
 
@@ -52,15 +56,16 @@ internal class MachineGroupFactory
         {
             if (!seen.Add(start))
                 continue;
-            // Flood fill over the four side neighbours (no diagonals).
+            // Flood fill over the side neighbours (no diagonals).
             var tiles = new List<Vector2>();
             var pending = new Queue<Vector2>([start]);
             while (pending.Count > 0)
             {
                 Vector2 tile = pending.Dequeue();
                 tiles.Add(tile);
-                foreach (Vector2 next in new[] { tile + new Vector2(0, -1), tile + new Vector2(1, 0), tile + new Vector2(0, 1), tile + new Vector2(-1, 0) })
+                foreach (Vector2 side in Sides)
                 {
+                    Vector2 next = tile + side;
                     if (entities.ContainsKey(next) && seen.Add(next))
                         pending.Enqueue(next);
                 }
