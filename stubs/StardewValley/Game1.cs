@@ -128,7 +128,8 @@ public class Game1 : Game
     public static IEnumerable<Farmer> getOnlineFarmers() => otherFarmers.Values.Prepend(player).Where(f => f is not null);
     public static Farm getFarm() => locations.OfType<Farm>().First();
     /// <summary>Every location, with building interiors.</summary>
-    internal static IEnumerable<GameLocation> AllLocations() =>
+    /// <summary>Every location with the building interiors in it (the loader watches them all for changes).</summary>
+    public static IEnumerable<GameLocation> AllLocations() =>
         locations.SelectMany(l => l.buildings.Select(b => b.indoors.Value).Where(i => i is not null).Prepend(l))!;
     public static GameLocation? getLocationFromName(string name) =>
         AllLocations().FirstOrDefault(l => string.Equals(l.NameOrUniqueName, name, StringComparison.OrdinalIgnoreCase))

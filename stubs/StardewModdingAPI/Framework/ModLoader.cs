@@ -143,7 +143,7 @@ namespace StardewModdingAPI.Framework
             Events.GameLaunched.Raise(new());
             Context.IsWorldReady = true;
             Events.SaveLoaded.Raise(new());
-            World = AllLocations().ToDictionary<GameLocation, GameLocation, LocationState>(location => location, LocationState.Of, ReferenceEqualityComparer.Instance);
+            World = Game1.AllLocations().ToDictionary<GameLocation, GameLocation, LocationState>(location => location, LocationState.Of, ReferenceEqualityComparer.Instance);
             Peers = Game1.otherFarmers.Keys.ToHashSet();
             Launched = true;
             Events.DayStarted.Raise(new());
@@ -356,28 +356,12 @@ namespace StardewModdingAPI.Framework
             Monitor.Log(added > 0 ? $"Added {added} {item.Name} [{item.QualifiedItemId}] to the backpack." : "The backpack is full.", added > 0 ? LogLevel.Info : LogLevel.Warn);
         }
 
-        private static List<GameLocation> AllLocations()
-        {
-            var result = new List<GameLocation>();
-            void Add(GameLocation? location)
-            {
-                if (location == null || result.Contains(location))
-                    return;
-                result.Add(location);
-                foreach (Building building in location.buildings)
-                    Add(building.indoors.Value);
-            }
-            foreach (GameLocation location in Game1.locations)
-                Add(location);
-            return result;
-        }
-
         /// <summary>Compares the world with the last tick and raises the World and PeerConnected events.</summary>
         private void CheckWorld()
         {
             if (World == null)
                 return;
-            List<GameLocation> locations = AllLocations();
+            List<GameLocation> locations = Game1.AllLocations().ToList();
             var added = locations.Where(location => !World.ContainsKey(location)).ToArray();
             var removed = World.Keys.Where(location => !locations.Contains(location)).ToArray();
             foreach (GameLocation location in removed)
