@@ -27,6 +27,7 @@ public sealed class ProgramRun
         process.StandardInput.WriteLine("player_add (BC)275 2");
         process.StandardInput.WriteLine("left_hopper");
         process.StandardInput.WriteLine("validate");
+        process.StandardInput.WriteLine("validate automation");
         process.StandardInput.WriteLine("quit");
         process.StandardInput.Close();
         if (!process.WaitForExit(120_000))
@@ -59,5 +60,9 @@ public class ProgramTests(ProgramRun run) : IClassFixture<ProgramRun>
     public void BothSelfTestSuitesPass()
     {
         Assert.Contains("Validation results: automation PASSED, logistics PASSED", run.Output);
+        // A second run clears the first run's keg fixture and builds it on the same free strip.
+        string[] kegFixtures = run.Output.Split('\n').Where(line => line.Contains("KegPriorityFixture:")).ToArray();
+        Assert.Equal(2, kegFixtures.Length);
+        Assert.Equal(kegFixtures[0], kegFixtures[1]);
     }
 }

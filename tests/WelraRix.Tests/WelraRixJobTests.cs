@@ -92,6 +92,7 @@ public class WelraRixJobTests(GameFixture game)
         GameLocation farm = Farm, oldLocation = Game1.player.currentLocation!;
         Vector2 oldTile = Game1.player.Tile;
         Vector2[] chestTiles = [new(10, 10), new(14, 10), new(18, 10)], relayTiles = chestTiles.Select(tile => tile + Vector2.UnitY).ToArray();
+        Vector2[] sharedTiles = [new(22, 10), new(26, 10), new(30, 10)];
         SObject source = Put(farm, chestTiles[0], "(BC)130", ItemRegistry.Create("(O)24", 5));
         SObject target = Put(farm, chestTiles[1], "(BC)130"), otherChannel = Put(farm, chestTiles[2], "(BC)130");
         SObject[] relays = relayTiles.Select(tile => Put(farm, tile, Relay)).ToArray();
@@ -120,12 +121,32 @@ public class WelraRixJobTests(GameFixture game)
             game.Tick(61);
 
             Assert.Equal([0, 5, 0], new[] { source, target, otherChannel }.Select(chest => Count(chest, "(O)24")));
+
+            // Two senders on one chest share its stacks: a stack that one channel emptied doesn't end the other
+            // channel's turn. Green's receiver has room for wood and coal only, Yellow's for stone only.
+            Item[] Full(int parsnipStacks, params string[] ids) => [.. Enumerable.Range(0, parsnipStacks).Select(_ => ItemRegistry.Create("(O)24", 999)), .. ids.Select(id => ItemRegistry.Create(id))];
+            SObject shared = Put(farm, sharedTiles[0], "(BC)130", [.. new[] { "(O)388", "(O)390", "(O)382" }.Select(id => ItemRegistry.Create(id, 10))]);
+            Put(farm, sharedTiles[1], "(BC)130", Full(34, "(O)388", "(O)382"));
+            Put(farm, sharedTiles[2], "(BC)130", Full(35, "(O)390"));
+            foreach ((Vector2 tile, RelayDeviceRole role, RelayChannel channel, RelayDirection direction) in new[]
+            {
+                (sharedTiles[0] + Vector2.UnitY, RelayDeviceRole.Sender, RelayChannel.Green, RelayDirection.Up),
+                (sharedTiles[0] - Vector2.UnitY, RelayDeviceRole.Sender, RelayChannel.Yellow, RelayDirection.Down),
+                (sharedTiles[1] + Vector2.UnitY, RelayDeviceRole.Receiver, RelayChannel.Green, RelayDirection.Up),
+                (sharedTiles[2] + Vector2.UnitY, RelayDeviceRole.Receiver, RelayChannel.Yellow, RelayDirection.Up),
+            })
+            {
+                Put(farm, tile, Relay);
+                Assert.True(Api.ConfigureRelayDevice(farm, tile, (int)role, (int)channel, (int)direction, Game1.player.UniqueMultiplayerID));
+            }
+            game.Tick(61);
+            Assert.Equal([0, 0, 0], new[] { "(O)388", "(O)390", "(O)382" }.Select(id => Count(shared, id)));
         }
         finally
         {
             Game1.activeClickableMenu = null;
             (Game1.player.currentLocation, Game1.player.Tile) = (oldLocation, oldTile);
-            Remove(farm, [.. chestTiles, .. relayTiles]);
+            Remove(farm, [.. chestTiles, .. relayTiles, .. sharedTiles, .. sharedTiles.Select(tile => tile + Vector2.UnitY), sharedTiles[0] - Vector2.UnitY]);
         }
     }
 

@@ -271,7 +271,7 @@ internal sealed class ItemRouterMenu : IClickableMenu
         if (this.FocusRow == -2) { this.SetTab(this.FocusColumn); return; }
         if (this.FocusRow == -1 && this.ActiveTab == 1) { this.SearchBox.Selected = true; Game1.showTextEntry(this.SearchBox); return; }
         // Focus can rest on an empty row slot. In that case A does nothing there.
-        if (this.FocusRow >= 0 && this.FocusRow < this.RowBounds.Count && this.ScrollIndex + this.FocusRow < this.CurrentCount) { this.ApplyRow(this.FocusRow, this.FocusColumn); return; }
+        if (this.FocusRow >= 0 && this.FocusRow < this.RowBounds.Count) { if (this.ScrollIndex + this.FocusRow < this.CurrentCount) this.ApplyRow(this.FocusRow, this.FocusColumn); return; }
         // The last two branches cover the bottom bar. Column 0 toggles the lock and anything else
         // closes the menu.
         if (this.FocusRow == this.RowBounds.Count && this.FocusColumn == 0) this.ToggleRemoval();
@@ -295,7 +295,7 @@ internal sealed class ItemRouterMenu : IClickableMenu
         Dictionary<string, RelayDirection> rules = this.ActiveTab == 0
             ? ItemRouterContract.ReadCategoryRules(this.Router.modData)
             : ItemRouterContract.ReadRules(this.Router.modData);
-        // Choosing the direction that is already set clears the rule by sending None, so the same
+        // Choosing the direction that is already set clears the rule by sending -1, so the same
         // tile works as an on/off toggle.
         int value = rules.TryGetValue(id, out RelayDirection current) && current == outputs[column]
             ? -1

@@ -234,10 +234,12 @@ internal sealed class NetworkRelayManager
                         break;
                     foreach (ITrackedStack stack in sources.GetValueOrDefault(sender) ?? [])
                     {
-                        // Stacks are visited in order, so the first empty or budget-exhausted
-                        // stack ends this sender's turn.
-                        if (remaining <= 0 || stack.Count <= 0)
+                        // The channel's limit ends this sender's turn. A stack that another
+                        // sender on the same target already emptied or used up is passed over.
+                        if (remaining <= 0)
                             break;
+                        if (stack.Count <= 0)
+                            continue;
                         int originalCount = stack.Count;
                         foreach (RelayEndpoint receiver in receivers)
                         {

@@ -963,7 +963,7 @@ public class WelraRixApi : IWelraRixApi
 		// Fixtures tagged by an earlier run are removed before the free-strip search, so they
 		// don't block it or join the new group.
 		var stalePotKeys = house.objects.Pairs
-			.Where(pair => pair.Value.modData.GetValueOrDefault("dortatro.validation/fixture") is "automate-farmhouse" or "automate-garden-pot-exclusion")
+			.Where(pair => pair.Value.modData.GetValueOrDefault("dortatro.validation/fixture") is "automate-farmhouse" or "automate-garden-pot-exclusion" or "upgraded-keg-priority")
 			.Select(pair => pair.Key)
 			.ToArray();
 		foreach (Vector2 staleKey in stalePotKeys)
