@@ -85,11 +85,15 @@ public class HopperJobTests(GameFixture game) : IDisposable
         var lines = Step.Keys.Select(direction => (Direction: direction, Source: Chest(Parsnips(3)), Target: Chest())).ToArray();
         for (int i = 0; i < lines.Length; i++)
             this.Line(Game1.getFarm(), new Vector2(42 + 4 * i, 32), lines[i].Direction, lines[i].Source, Hopper(lines[i].Direction), lines[i].Target);
+        // A target with room for only part of a stack takes that part, and only that part leaves the source.
+        Chest partSource = Chest(Parsnips(20)), nearlyFull = Chest([.. Enumerable.Range(0, 35).Select(_ => Wheat(999)), Parsnips(990)]);
+        this.Line(Game1.getFarm(), new Vector2(42, 34), "Right", partSource, Hopper("Right"), nearlyFull);
         try
         {
             for (int time = Game1.timeOfDay; Game1.timeOfDay == time; game.Tick())
                 Assert.All(lines, line => Assert.Equal(0, Count(line.Target.Items)));
             Assert.All(lines, line => Assert.Equal((0, 3), (Count(line.Source.Items), Count(line.Target.Items))));
+            Assert.Equal((11, 999), (Count(partSource.Items), Count(nearlyFull.Items)));
 
             // TickBased, chosen on the config page (which saves it): a pass every ten ticks.
             game.Loader.RunCommand(Page + "Update Mode TickBased");
@@ -229,7 +233,8 @@ public class HopperJobTests(GameFixture game) : IDisposable
 
         Take();
         game.Loader.HeldButtons.Add(SButton.LeftShift);
-        Assert.Equal("Left", RotatableHoppers.ModEntry.GetHopperDirection(PlaceAt(left)));
+        Chest leftHopper = PlaceAt(left);
+        Assert.Equal(("Left", "(BC)275"), (RotatableHoppers.ModEntry.GetHopperDirection(leftHopper), leftHopper.QualifiedItemId));
         game.Loader.HeldButtons.Clear();
 
         // Without a modifier the game places it; the placement patch records the owner and drops a lock the item carried.

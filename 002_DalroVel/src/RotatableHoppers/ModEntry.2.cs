@@ -571,11 +571,11 @@ public class ModEntry : Mod
                 Vector2 placementTile = e.Cursor.GrabTile;
                 
                 // Check if location is valid for placement
-                if (!Game1.currentLocation.isTileLocationOpen(placementTile))
+                if (!Game1.currentLocation.isTileLocationOpen(placementTile) || Game1.currentLocation.objects.ContainsKey(placementTile))
                     return;
                 
                 // Create a regular hopper to preserve the vanilla hopper look and functionality
-                var hopper = new Chest(true, placementTile, "130");
+                var hopper = new Chest(true, placementTile, "275");
                 hopper.fridge.Value = false;
                 hopper.SpecialChestType = Chest.SpecialChestTypes.AutoLoader;
                 
@@ -1570,10 +1570,12 @@ public class ModEntry : Mod
                                         itemTransferred = true;
                                         transferCount++;
                                     }
-                                    else if (leftOver.Stack < itemToStore.Stack)
+                                    else if (leftOver.Stack < stackLimit)
                                     {
-                                        // Partial transfer - remove only what was actually transferred
-                                        int actuallyTransferred = itemToStore.Stack - leftOver.Stack;
+                                        // Partial transfer - remove only what was actually transferred.
+                                        // addItem returns the offered item itself with its stack
+                                        // reduced, so the offer is compared with stackLimit.
+                                        int actuallyTransferred = stackLimit - leftOver.Stack;
                                         item.Stack -= actuallyTransferred;
                                         if (item.Stack <= 0)
                                         {
@@ -1582,7 +1584,7 @@ public class ModEntry : Mod
                                         itemTransferred = true;
                                         transferCount++;
                                     }
-                                    // If leftOver.Stack == itemToStore.Stack, no transfer occurred
+                                    // If leftOver.Stack == stackLimit, no transfer occurred
                                 }
                             }
                         }
