@@ -46,11 +46,11 @@ internal static class BatchMachinePatches
 
     /// <summary>
     /// The flag stays set from this prefix until the postfix, so batch sizing runs only for real
-    /// placements, not output previews.
+    /// placements, not output previews or probes.
     /// </summary>
-    private static void BeforePlaceInMachine()
+    private static void BeforePlaceInMachine(bool probe)
     {
-        placingInput = true;
+        placingInput = !probe;
     }
 
     private static void AfterPlaceInMachine()
@@ -79,10 +79,12 @@ internal static class BatchMachinePatches
             if (TailoringMenu.GetDyeColor(inputItem) is Color dyeColor)
             {
                 coloredOutput.color.Value = dyeColor;
-                // The copied fields keep the new object's stack, price and preserved item the same
-                // as the game's result.
+                // The copied fields keep the new object's stack, price, quality, name and preserved
+                // item the same as the game's result.
                 coloredOutput.Stack = output.Stack;
                 coloredOutput.Price = output.Price;
+                coloredOutput.Quality = output.Quality;
+                coloredOutput.Name = output.Name;
                 coloredOutput.preservedParentSheetIndex.Value = output.preservedParentSheetIndex.Value;
                 __result = coloredOutput;
             }

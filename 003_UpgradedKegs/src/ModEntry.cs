@@ -334,8 +334,6 @@ namespace UpgradedKegs
         /// </summary>
         private void OnSaveLoaded(object sender, SaveLoadedEventArgs e)
         {
-            Options = GetTokenValues(this.Config);
-
             // Having both speed modes on is treated as a conflict and turns both off. This happens
             // in memory only; the file keeps its values until the menu saves.
             if (Config.IncreaseProcessingSpeed && Config.DecreaseProcessingSpeed)
@@ -343,6 +341,9 @@ namespace UpgradedKegs
                 Config.IncreaseProcessingSpeed = false;
                 Config.DecreaseProcessingSpeed = false;
             }
+
+            // The token values are read after the conflict is settled, so they match the machine edit.
+            Options = GetTokenValues(this.Config);
 
             // Forces the machine edit to rerun with the settled flags.
             this.Helper.GameContent.InvalidateCache("Data\\Machines");
