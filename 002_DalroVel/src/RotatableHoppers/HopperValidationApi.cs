@@ -32,7 +32,7 @@ public sealed class HopperValidationApi
         this.location = spawn;
         // Fixtures left by an earlier run are tagged with FixtureKey, so they are removed first;
         // otherwise their tiles would stay occupied and be counted again.
-        foreach (Vector2 stale in spawn.objects.Pairs.Where(pair => ((Item)pair.Value).modData.ContainsKey(FixtureKey)).Select(pair => pair.Key).ToArray())
+        foreach (Vector2 stale in spawn.objects.Pairs.Where(pair => pair.Value.modData.ContainsKey(FixtureKey)).Select(pair => pair.Key).ToArray())
             spawn.objects.Remove(stale);
 
         // Tiles already given to an earlier direction, so the four three-tile lines never overlap.
@@ -43,12 +43,12 @@ public sealed class HopperValidationApi
             Vector2 center = FindReachableLine(spawn, axis, reserved);
             // Right and Down take items from the lower-coordinate side, Left and Up from the
             // higher one; the source always sits behind the hopper and the target in front.
-            Vector2 hopperTile = direction is "Right" or "Down" ? center - axis : center + axis;
+            Vector2 sourceTile = direction is "Right" or "Down" ? center - axis : center + axis;
             Vector2 targetTile = direction is "Right" or "Down" ? center + axis : center - axis;
-            reserved.UnionWith([hopperTile, center, targetTile]);
+            reserved.UnionWith([sourceTile, center, targetTile]);
 
             // 51 parsnips leave exactly one after two 25-item batches (51 - 2 * 25 = 1).
-            Chest source = new(true, hopperTile, "130") { Name = $"Hopper Test {direction} SOURCE (51 parsnips; 1 should remain)" };
+            Chest source = new(true, sourceTile, "130") { Name = $"Hopper Test {direction} SOURCE (51 parsnips; 1 should remain)" };
             source.addItem(ItemRegistry.Create("(O)24", 51));
             // Wood is not in the filter, so all 5 must stay in the source and none may reach the
             // output.
@@ -72,11 +72,11 @@ public sealed class HopperValidationApi
                 part.modData[FixtureKey] = direction;
             // The chests are placed before processing so the hopper can find its neighbours on the
             // map.
-            spawn.objects[hopperTile] = source;
+            spawn.objects[sourceTile] = source;
             spawn.objects[center] = hopper;
             spawn.objects[targetTile] = target;
             this.mod.ProcessForValidation(direction, hopper, spawn, center);
-            this.fixtures.Add(new(direction, hopperTile, center, targetTile, source, hopper, target));
+            this.fixtures.Add(new(direction, sourceTile, center, targetTile, source, hopper, target));
         }
 
         return Result("READY", $"Placed four accessible directional hopper fixtures in {spawn.NameOrUniqueName}; each 25-parsnip filter moves 50 from a source of 51, leaves one parsnip plus rejected wood, and keeps its filter stack.");
@@ -91,7 +91,7 @@ public sealed class HopperValidationApi
             && this.location.objects.GetValueOrDefault(fixture.HopperTile) == fixture.Hopper
             && this.location.objects.GetValueOrDefault(fixture.TargetTile) == fixture.Target);
         bool removable = this.fixtures.Count == 4 && this.fixtures.All(fixture =>
-            fixture.Hopper.Fragility == 0 && !DalroVel.Automation.LogisticsSafetyContract.IsRemovalLocked(fixture.Hopper.modData));
+            fixture.Hopper.Fragility == StardewValley.Object.fragility_Removable && !DalroVel.Automation.LogisticsSafetyContract.IsRemovalLocked(fixture.Hopper.modData));
         // Batching is checked again here because the config may have changed since setup.
         bool success = this.mod.IsBatchFilteringEnabled && passed == 4 && retained && removable;
         return new Dictionary<string, string>
@@ -150,7 +150,7 @@ public sealed class HopperValidationApi
         !location.objects.ContainsKey(tile)
         && location.Map.GetLayer("Back")?.Tiles[(int)tile.X, (int)tile.Y] is not null
         && location.Map.GetLayer("Buildings")?.Tiles[(int)tile.X, (int)tile.Y] is null
-        && !location.furniture.Any(furniture => furniture.GetBoundingBox().Contains((int)tile.X * 64 + 32, (int)tile.Y * 64 + 32));
+        && !location.furniture.Any(furniture => furniture.GetBoundingBox().Contains((int)tile.X * Game1.tileSize + 32, (int)tile.Y * Game1.tileSize + 32));
 
     /// <summary>
     /// Flood fill over passable tiles, seeded from the entry, the kitchen spot and every warp;

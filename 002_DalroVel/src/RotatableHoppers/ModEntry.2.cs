@@ -215,7 +215,7 @@ public class ModEntry : Mod
 
         // Converts the placement pixel coordinates to a tile by integer division by the 64-pixel
         // tile size, e.g. x = 200 gives tile column 3.
-        Vector2 tile = new(x / 64, y / 64);
+        Vector2 tile = new(x / Game1.tileSize, y / Game1.tileSize);
         if (location.Objects.GetValueOrDefault(tile) is not Chest hopper || !IsDirectionalHopper(hopper))
         {
             return;
@@ -719,8 +719,8 @@ public class ModEntry : Mod
         {
             // Offsets the badge from the tile's top-left corner in pixels: 38 to the right and 10
             // above, which puts it near the top-right of the device.
-            Vector2 center = Game1.GlobalToLocal(Game1.viewport, device * 64f) + new Vector2(38f, -10f);
-            Rectangle badge = new((int)center.X, (int)center.Y, 24, 24);
+            Vector2 badgePosition = Game1.GlobalToLocal(Game1.viewport, device * Game1.tileSize) + new Vector2(38f, -10f);
+            Rectangle badge = new((int)badgePosition.X, (int)badgePosition.Y, 24, 24);
             spriteBatch.Draw(Game1.staminaRect, badge, null, Color.DarkRed * 0.95f, 0f, Vector2.Zero, SpriteEffects.None, 1f);
             // Two white bars form an exclamation mark on the red square: a 4x11 stroke and a 4x3
             // dot below it.
@@ -1034,10 +1034,10 @@ public class ModEntry : Mod
         if (newlyPlaced)
         {
             // A newly placed hopper drops any old lock marker it may carry from item data.
-            hopper.modData.Remove("garnovex.WelraRix/RemovalLocked");
+            hopper.modData.Remove(LogisticsSafetyContract.RemovalLockedKey);
         }
 
-        hopper.modData.Remove("garnovex.WelraRix/RemovalAllowed");
+        hopper.modData.Remove(LogisticsSafetyContract.LegacyRemovalAllowedKey);
         hopper.Fragility = LogisticsRemovalPolicy.GetFragility(locked);
         // The instance id ties removal requests to this exact hopper. A new one is issued on
         // placement, or when the stored one is missing or not a GUID.
@@ -1170,14 +1170,14 @@ public class ModEntry : Mod
             return;
         }
         
-        // Handle pipe output - deliver into an adjacent pathway input.
-        // Checked before the target lookup so pipes don't cause an early return.
+        // Handle pathway output - deliver into an adjacent pathway input.
+        // Checked before the target lookup so pathways don't cause an early return.
         if (RouterAPI?.IsPathwayInput(location, targetTile) == true)
         {
             // Chest sources need the mutex and sync checks; other sources need the machine settle
             // check before items are taken out of them.
-            if (source is Chest pipeSourceChest
-                ? pipeSourceChest.GetMutex().IsLocked() || !InventoryReplication.IsSettled(pipeSourceChest)
+            if (source is Chest pathwaySourceChest
+                ? pathwaySourceChest.GetMutex().IsLocked() || !InventoryReplication.IsSettled(pathwaySourceChest)
                 : !MachineInventoryAccess.IsSettled(source))
             {
                 return;
@@ -1232,8 +1232,8 @@ public class ModEntry : Mod
 
         // Directly chaining directional hoppers is refused, so items don't go back and forth
         // between hoppers.
-        if (((source is Chest sourceOrn) && IsDirectionalHopper(sourceOrn)) ||
-            ((target is Chest targetOrn) && IsDirectionalHopper(targetOrn)))
+        if (((source is Chest adjacentSourceChest) && IsDirectionalHopper(adjacentSourceChest)) ||
+            ((target is Chest adjacentTargetChest) && IsDirectionalHopper(adjacentTargetChest)))
         {
             return;
         }
@@ -1475,13 +1475,13 @@ public class ModEntry : Mod
                         
                         bool itemTransferred = false;
                         
-                        if (target is Chest targetChest3)
+                        if (target is Chest destinationChest)
                         {
                             // Check if target is a Vault chest
-                            if (VaultAPI != null && VaultAPI.IsVault(targetChest3))
+                            if (VaultAPI != null && VaultAPI.IsVault(destinationChest))
                             {
                                 // Use special Vault transfer handling
-                                itemTransferred = HandleVaultTransfer(item, targetChest3, sourceItems, slot, filterCount);
+                                itemTransferred = HandleVaultTransfer(item, destinationChest, sourceItems, slot, filterCount);
                                 if (itemTransferred)
                                 {
                                     transferCount++;
@@ -1495,7 +1495,7 @@ public class ModEntry : Mod
                                 if (Config.EnableFiltering && filterCount > 0)
                                 {
                                     int alreadyStored = 0;
-                                    foreach (Item storedItem in targetChest3.GetItemsForPlayer())
+                                    foreach (Item storedItem in destinationChest.GetItemsForPlayer())
                                     {
                                         if (storedItem != null && storedItem.canStackWith(item))
                                         {
@@ -1516,7 +1516,7 @@ public class ModEntry : Mod
                                 bool targetMergedDirectly = false;
                                 if (HopperDestinationPolicy.CanMergeDirectly(
                                         Config.EnableFiltering,
-                                        targetChest3.fridge.Value,
+                                        destinationChest.fridge.Value,
                                         mergeTargets.ContainsKey(item.QualifiedItemId)))
                                 {
                                     foreach (var destinationItem in mergeTargets[item.QualifiedItemId])
@@ -1558,7 +1558,7 @@ public class ModEntry : Mod
                                     StardewValley.Item itemToStore = item.getOne();
                                     itemToStore.Stack = stackLimit;
 
-                                    Item leftOver = targetChest3.addItem(itemToStore);
+                                    Item leftOver = destinationChest.addItem(itemToStore);
                                     if (leftOver == null)
                                     {
                                         // Complete transfer - remove the limited amount from source
@@ -1711,7 +1711,7 @@ public class ModEntry : Mod
             ? hopper.GetItemsForPlayer().Where(item => item != null && item.Stack > 0).ToList()
             : new List<Item>();
         // Below zero means All: no cap on stacks per pass.
-        int maxAttempts = Config.ItemsPerOperation < 0
+        int maxTransfers = Config.ItemsPerOperation < 0
             ? int.MaxValue : Config.ItemsPerOperation;
         int transfers = 0;
 
@@ -1720,7 +1720,7 @@ public class ModEntry : Mod
         {
             foreach (Item filter in filters)
             {
-                if (transfers >= maxAttempts)
+                if (transfers >= maxTransfers)
                 {
                     break;
                 }
@@ -1770,7 +1770,7 @@ public class ModEntry : Mod
             return;
         }
 
-        for (int i = inventory.Count - 1; i >= 0 && transfers < maxAttempts; i--)
+        for (int i = inventory.Count - 1; i >= 0 && transfers < maxTransfers; i--)
         {
             Item item = inventory[i];
             if (item == null || item.Stack <= 0)
@@ -1805,12 +1805,12 @@ public class ModEntry : Mod
 
         int transfers = 0;
         IInventory items = source.GetItemsForPlayer();
-        int maxAttempts = Config.ItemsPerOperation < 0
+        int maxTransfers = Config.ItemsPerOperation < 0
             ? int.MaxValue
             : Config.ItemsPerOperation;
         foreach (Item filter in filters)
         {
-            if (transfers >= maxAttempts)
+            if (transfers >= maxTransfers)
             {
                 break;
             }
@@ -2035,9 +2035,7 @@ public class ModEntry : Mod
             if (__instance is Chest chest)
             {
                 // Check if this is any of our directional hoppers
-                bool isDirectionalHopper = IsDirectionalHopper(chest);
-                
-                if (isDirectionalHopper)
+                if (IsDirectionalHopper(chest))
                 {
                     // Skips vanilla DayUpdate for every AutoLoader chest, flagged or not. Movement
                     // comes only from the timed transfers in this class.

@@ -5,8 +5,8 @@ namespace DalroVel.Automation;
 /// </summary>
 public static class LogisticsRemovalPolicy
 {
-    public const int ProtectedFragility = 2;
-    public const int RemovableFragility = 0;
+    public const int ProtectedFragility = StardewValley.Object.fragility_Indestructable;
+    public const int RemovableFragility = StardewValley.Object.fragility_Removable;
 
     /// <summary>
     /// A freshly placed object always starts unlocked, whatever was persisted.
