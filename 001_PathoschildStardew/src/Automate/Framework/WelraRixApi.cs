@@ -139,10 +139,10 @@ public class WelraRixApi : IWelraRixApi
 		// caller must take the returned count off its own stack. The count is capped at the item's
 		// stack, so a count of 10 against a stack of 4 offers 4.
 		var stack = new ApiTrackedStack(item, Math.Min(count, item.Stack));
-		int accepted = stack.Count;
+		int offered = stack.Count;
 		input.TryPush(stack);
 		// Returns what the endpoint took. If 4 are offered and 1 is left, the result is 3.
-		return accepted - stack.Count;
+		return offered - stack.Count;
 	}
 
 	public bool IsLogisticsDeviceDisabled(GameLocation location, Vector2 tile)
@@ -384,15 +384,15 @@ public class WelraRixApi : IWelraRixApi
 		Chest fridge = house.GetFridge(false)
 			?? throw new InvalidOperationException("The host farmhouse didn't expose a kitchen fridge for output validation.");
 
-		IAutomatable furnace = this.MachineManager
+		IAutomatable fridgeAutomatable = this.MachineManager
 			.GetDefaultForTile(house, house.fridgePosition.ToVector2());
 		Item ironBar = ItemRegistry.Create("(O)335");
 		TrackedItem output = new(ironBar);
 		int beforeCount = fridge.Items.Count(item => item?.QualifiedItemId == ironBar.QualifiedItemId);
-		if (furnace is ChestContainer outputContainer)
+		if (fridgeAutomatable is ChestContainer outputContainer)
 			outputContainer.Store(output);
 		int afterCount = fridge.Items.Count(item => item?.QualifiedItemId == ironBar.QualifiedItemId);
-		this.FridgeRejectedMachineOutput = furnace is ChestContainer && output.Count == 1 && beforeCount == afterCount;
+		this.FridgeRejectedMachineOutput = fridgeAutomatable is ChestContainer && output.Count == 1 && beforeCount == afterCount;
 		this.Assert(this.FridgeRejectedMachineOutput, "a filtered furnace output was inserted directly into the kitchen fridge");
 	}
 
@@ -554,13 +554,13 @@ public class WelraRixApi : IWelraRixApi
 	/// </summary>
 	private void ValidateRouterContract()
 	{
-		bool routerData = Game1.bigCraftableData.TryGetValue("garnovex.WelraRix_Router", out BigCraftableData? routerDefinition)
+		bool routerDataValid = Game1.bigCraftableData.TryGetValue("garnovex.WelraRix_Router", out BigCraftableData? routerDefinition)
 			&& routerDefinition.Texture == "Mods/garnovex.WelraRix/Router" && routerDefinition.SpriteIndex == 0;
 		Texture2D routerTexture = Game1.content.Load<Texture2D>("Mods/garnovex.WelraRix/Router");
 		Color[] routerPixels = new Color[routerTexture.Width * routerTexture.Height];
 		routerTexture.GetData(routerPixels);
 		int routerGlowPixels = routerPixels.Count(pixel => pixel.A > 0 && pixel.B >= 100 && pixel.B > pixel.R + 20 && pixel.G > pixel.R + 10);
-		int routerUpperRun = routerTexture.Height == 0
+		int routerWidestRow = routerTexture.Height == 0
 			? 0
 			: Enumerable.Range(0, routerTexture.Height)
 				.Max(y => Enumerable.Range(0, routerTexture.Width).Count(x => routerPixels[y * routerTexture.Width + x].A > 0));
@@ -569,13 +569,13 @@ public class WelraRixApi : IWelraRixApi
 		Texture2D routerGlowTexture = Game1.content.Load<Texture2D>("Mods/garnovex.WelraRix/RouterGlow");
 		Color[] routerGlowPixelData = new Color[routerGlowTexture.Width * routerGlowTexture.Height];
 		routerGlowTexture.GetData(routerGlowPixelData);
-		this.RouterSpriteValid = routerData
+		this.RouterSpriteValid = routerDataValid
 			&& routerTexture.Width == 16
 			&& routerTexture.Height == 32
 			&& routerPixels.Any(pixel => pixel.A == 0)
 			&& routerPixels.Any(pixel => pixel.A > 0)
 			&& routerGlowPixels >= 30
-			&& routerUpperRun >= 12
+			&& routerWidestRow >= 12
 			&& routerVisibleRows >= 26
 			&& routerVisibleRows <= 31
 			&& Enumerable.Range(0, routerTexture.Width)
@@ -600,12 +600,12 @@ public class WelraRixApi : IWelraRixApi
 		{
 			var router = ItemRegistry.Create<StardewValley.Object>("(BC)garnovex.WelraRix_Router");
 			var receiver = ItemRegistry.Create<StardewValley.Object>("(BC)garnovex.WelraRix_Relay");
-			var ironChest = new Chest(true, rightTile, "130");
-			var unrelatedChest = new Chest(true, outputTile, "130");
+			var hopsChest = new Chest(true, rightTile, "130");
+			var defaultOutputChest = new Chest(true, outputTile, "130");
 			location.Objects[origin] = router;
 			location.Objects[leftTile] = receiver;
-			location.Objects[rightTile] = ironChest;
-			location.Objects[outputTile] = unrelatedChest;
+			location.Objects[rightTile] = hopsChest;
+			location.Objects[outputTile] = defaultOutputChest;
 			this.RelayManager.InitializeDevice(location, leftTile, receiver, true);
 			this.RelayManager.ConfigureDevice(location, leftTile, RelayDeviceRole.Receiver, RelayChannel.Red, RelayDirection.Right, Game1.player.UniqueMultiplayerID);
 			this.RouterManager.InitializeRouter(location, origin, router, true);
@@ -621,17 +621,17 @@ public class WelraRixApi : IWelraRixApi
 			ItemRouterContract.SetDefaultOutput(router.modData, RelayDirection.Down);
 			ItemRouterContract.SetRule(router.modData, "(O)304", RelayDirection.Right);
 
-			int iron = this.RouterManager.RouteItem(location, origin, RelayDirection.Up, ItemRegistry.Create("(O)304", 9), 9);
-			int ore = this.RouterManager.RouteItem(location, origin, RelayDirection.Up, ItemRegistry.Create("(O)24", 4), 4);
+			int hops = this.RouterManager.RouteItem(location, origin, RelayDirection.Up, ItemRegistry.Create("(O)304", 9), 9);
+			int parsnips = this.RouterManager.RouteItem(location, origin, RelayDirection.Up, ItemRegistry.Create("(O)24", 4), 4);
 			// With input disabled on the Hops chest, a further 2 Hops must be refused (0 routed)
 			// rather than spill onto the default output.
-			NetworkRelayContract.SetChestInputEnabled(ironChest.modData, false);
+			NetworkRelayContract.SetChestInputEnabled(hopsChest.modData, false);
 			int spilled = this.RouterManager.RouteItem(location, origin, RelayDirection.Up, ItemRegistry.Create("(O)304", 2), 2);
-			this.RouterStrictRouting = iron == 9 && ore == 4 && spilled == 0
-				&& router.Fragility == 0 && !LogisticsSafetyContract.IsRemovalLocked(router.modData)
-				&& ironChest.Items.Sum(item => item?.QualifiedItemId == "(O)304" ? item.Stack : 0) == 9
-				&& unrelatedChest.Items.Sum(item => item?.QualifiedItemId == "(O)24" ? item.Stack : 0) == 4
-				&& unrelatedChest.Items.All(item => item?.QualifiedItemId != "(O)304");
+			this.RouterStrictRouting = hops == 9 && parsnips == 4 && spilled == 0
+				&& router.Fragility == StardewValley.Object.fragility_Removable && !LogisticsSafetyContract.IsRemovalLocked(router.modData)
+				&& hopsChest.Items.Sum(item => item?.QualifiedItemId == "(O)304" ? item.Stack : 0) == 9
+				&& defaultOutputChest.Items.Sum(item => item?.QualifiedItemId == "(O)24" ? item.Stack : 0) == 4
+				&& defaultOutputChest.Items.All(item => item?.QualifiedItemId != "(O)304");
 			this.Assert(this.RouterStrictRouting, "the Fjord Router did not separate Hops from its default route or spilled a blocked explicit route");
 		}
 		finally
@@ -686,17 +686,17 @@ public class WelraRixApi : IWelraRixApi
 		Vector2 router = FindUnusedPattern(house, Enumerable.Range(0, 3).SelectMany(y => Enumerable.Range(0, 3).Select(x => new Vector2(x, y))).ToArray(), reserved);
 		Vector2 relay = FindUnusedPattern(house, [Vector2.Zero, new Vector2(0, 1)], reserved);
 		Vector2 hopper = FindUnusedPattern(house, [Vector2.Zero, new Vector2(0, 1), new Vector2(0, 2)], reserved);
-		Vector2 routerTile = relay;
-		Vector2 destinationChest = relay + new Vector2(0, 1);
+		Vector2 senderTile = relay;
+		Vector2 senderChestTile = relay + new Vector2(0, 1);
 		Vector2 upperLink = router + new Vector2(0, 1);
 		Vector2 lowerLink = router + new Vector2(1, 1);
-		Vector2 sourceChest = hopper + new Vector2(0, 1);
-		Vector2 hopperTile = router + new Vector2(2, 2);
+		Vector2 hopperTile = hopper + new Vector2(0, 1);
+		Vector2 pathwayChestTile = router + new Vector2(2, 2);
 		Vector2[] upperPathway = [router, router + new Vector2(1, 0)];
 		Vector2[] lowerPathway = [router + new Vector2(0, 2), router + new Vector2(1, 2)];
 		Vector2[] unrelatedPathway = [hopper, hopper + new Vector2(0, 2)];
 		var originalObjects = new Dictionary<Vector2, StardewValley.Object?>();
-		foreach (Vector2 tile in new[] { destinationChest, routerTile, upperLink, lowerLink, sourceChest, hopperTile })
+		foreach (Vector2 tile in new[] { senderChestTile, senderTile, upperLink, lowerLink, hopperTile, pathwayChestTile })
 			originalObjects[tile] = house.Objects.GetValueOrDefault(tile);
 		var originalTerrain = new Dictionary<Vector2, TerrainFeature?>();
 		foreach (Vector2 tile in upperPathway.Concat(lowerPathway).Concat(unrelatedPathway))
@@ -704,23 +704,23 @@ public class WelraRixApi : IWelraRixApi
 
 		try
 		{
-			var destination = new Chest(true, destinationChest, "130");
-			destination.addItem(ItemRegistry.Create("(O)388", 4));
-			var relayDestination = new Chest(true, hopperTile, "130");
-			var routerObject = ItemRegistry.Create<StardewValley.Object>("(BC)garnovex.WelraRix_Relay");
+			var senderChest = new Chest(true, senderChestTile, "130");
+			senderChest.addItem(ItemRegistry.Create("(O)388", 4));
+			var pathwayChest = new Chest(true, pathwayChestTile, "130");
+			var senderObject = ItemRegistry.Create<StardewValley.Object>("(BC)garnovex.WelraRix_Relay");
 			var receiverObject = ItemRegistry.Create<StardewValley.Object>("(BC)garnovex.WelraRix_Relay");
 			var automationRouter = ItemRegistry.Create<StardewValley.Object>("(BC)garnovex.WelraRix_Router");
-			var sourceChestObject = new Chest(true, sourceChest, "130") { SpecialChestType = Chest.SpecialChestTypes.AutoLoader };
+			var hopperObject = new Chest(true, hopperTile, "130") { SpecialChestType = Chest.SpecialChestTypes.AutoLoader };
 			// The fixture tag marks these objects so that a stale copy can be recognized by its
 			// modData.
-			foreach (StardewValley.Object automatedObject in new StardewValley.Object[] { destination, relayDestination, routerObject, receiverObject, automationRouter, sourceChestObject })
+			foreach (StardewValley.Object automatedObject in new StardewValley.Object[] { senderChest, pathwayChest, senderObject, receiverObject, automationRouter, hopperObject })
 				automatedObject.modData["dortatro.validation/fixture"] = "pathway-injection";
-			house.Objects[destinationChest] = destination;
-			house.Objects[hopperTile] = relayDestination;
-			house.Objects[routerTile] = routerObject;
+			house.Objects[senderChestTile] = senderChest;
+			house.Objects[pathwayChestTile] = pathwayChest;
+			house.Objects[senderTile] = senderObject;
 			house.Objects[lowerLink] = receiverObject;
 			house.Objects[upperLink] = automationRouter;
-			house.Objects[sourceChest] = sourceChestObject;
+			house.Objects[hopperTile] = hopperObject;
 
 			foreach (Vector2 tile in upperPathway.Concat(lowerPathway).Concat(unrelatedPathway))
 			{
@@ -739,7 +739,7 @@ public class WelraRixApi : IWelraRixApi
 			int routedPath = this.RouterManager.RouteItem(house, upperLink, RelayDirection.Up,
 				ItemRegistry.Create("(O)390", 3), 3);
 			this.RouterPathwayInjection = routedPath == 3
-				&& relayDestination.Items.Sum(item => item?.QualifiedItemId == "(O)390" ? item.Stack : 0) == 3;
+				&& pathwayChest.Items.Sum(item => item?.QualifiedItemId == "(O)390" ? item.Stack : 0) == 3;
 			this.Assert(this.RouterPathwayInjection,
 				"a Router output pointing at a Pathway did not inject into that local storage network");
 
@@ -749,15 +749,15 @@ public class WelraRixApi : IWelraRixApi
 			this.RelayManager.ConfigureDevice(house, lowerLink, RelayDeviceRole.Receiver, RelayChannel.White,
 				RelayDirection.Down, ownerId);
 			this.RelayManager.TransferAll();
-			this.RelayPathwayInjection = destination.Items.All(item => item is null)
-				&& relayDestination.Items.Sum(item => item?.QualifiedItemId == "(O)388" ? item.Stack : 0) == 4;
+			this.RelayPathwayInjection = senderChest.Items.All(item => item is null)
+				&& pathwayChest.Items.Sum(item => item?.QualifiedItemId == "(O)388" ? item.Stack : 0) == 4;
 			this.Assert(this.RelayPathwayInjection,
 				"a Relay receiver pointing at a Pathway did not inject into that local storage network");
 
 			int directionalInserted = this.PushToPathway(house, lowerPathway[^1],
 				ItemRegistry.Create("(O)382", 5), 5);
 			this.HopperPathwayInjection = directionalInserted == 5
-				&& relayDestination.Items.Sum(item => item?.QualifiedItemId == "(O)382" ? item.Stack : 0) == 5;
+				&& pathwayChest.Items.Sum(item => item?.QualifiedItemId == "(O)382" ? item.Stack : 0) == 5;
 			this.Assert(this.HopperPathwayInjection,
 				"the directional Hopper pathway API did not inject into that local storage network");
 
@@ -885,9 +885,9 @@ public class WelraRixApi : IWelraRixApi
 		// The last check expects a removal-locked relay to get fragility 2, while a fresh relay
 		// has 0.
 		this.RelayItemsRemovableByDefault = device.bigCraftable.Value
-			&& device.Fragility == 0
+			&& device.Fragility == StardewValley.Object.fragility_Removable
 			&& !LogisticsSafetyContract.IsRemovalLocked(device.modData)
-			&& LogisticsRemovalPolicy.GetFragility(true) == 2;
+			&& LogisticsRemovalPolicy.GetFragility(true) == StardewValley.Object.fragility_Indestructable;
 		this.Assert(this.RelayItemsRemovableByDefault, "the fresh Fjord Relay was not removable with removal locked off");
 
 		bool dataExists = Game1.bigCraftableData.TryGetValue("garnovex.WelraRix_Relay", out BigCraftableData? itemData)
@@ -962,11 +962,11 @@ public class WelraRixApi : IWelraRixApi
 		UpgradeHouseFully(house, Game1.player);
 		// Fixtures tagged by an earlier run are removed before the free-strip search, so they
 		// don't block it or join the new group.
-		var stalePotKeys = house.objects.Pairs
+		var staleFixtureKeys = house.objects.Pairs
 			.Where(pair => pair.Value.modData.GetValueOrDefault("dortatro.validation/fixture") is "automate-farmhouse" or "automate-garden-pot-exclusion" or "upgraded-keg-priority")
 			.Select(pair => pair.Key)
 			.ToArray();
-		foreach (Vector2 staleKey in stalePotKeys)
+		foreach (Vector2 staleKey in staleFixtureKeys)
 			house.objects.Remove(staleKey);
 		var stalePathwayTiles = house.terrainFeatures.Pairs
 			.Where(pair => pair.Value.modData.GetValueOrDefault("dortatro.validation/fixture") == "automate-farmhouse-pathway")
@@ -1061,9 +1061,9 @@ public class WelraRixApi : IWelraRixApi
 
 		Vector2 houseOrigin = FindUnusedBlock(house);
 		Vector2 cellarOrigin = FindUnusedBlock(cellar);
-		Vector2 houseFuel = houseOrigin + new Vector2(1, 0);
+		Vector2 houseChest = houseOrigin + new Vector2(1, 0);
 		Vector2 houseSign = houseOrigin + new Vector2(1, 1);
-		Vector2 cellarFuel = cellarOrigin + new Vector2(1, 0);
+		Vector2 cellarChest = cellarOrigin + new Vector2(1, 0);
 		Vector2 cellarSign = cellarOrigin + new Vector2(1, 1);
 		try
 		{
@@ -1075,10 +1075,10 @@ public class WelraRixApi : IWelraRixApi
 			secondSign.signText.Value = "retired-sign-network";
 
 			house.objects[houseOrigin] = firstMachine;
-			house.objects[houseFuel] = new Chest(true, houseFuel, "130");
+			house.objects[houseChest] = new Chest(true, houseChest, "130");
 			house.objects[houseSign] = firstSign;
 			cellar.objects[cellarOrigin] = secondMachine;
-			cellar.objects[cellarFuel] = new Chest(true, cellarFuel, "130");
+			cellar.objects[cellarChest] = new Chest(true, cellarChest, "130");
 			cellar.objects[cellarSign] = secondSign;
 
 			this.MachineManager.QueueReload([house, cellar]);
@@ -1092,9 +1092,9 @@ public class WelraRixApi : IWelraRixApi
 		}
 		finally
 		{
-			foreach (Vector2 tile in new[] { houseOrigin, houseFuel, houseSign })
+			foreach (Vector2 tile in new[] { houseOrigin, houseChest, houseSign })
 				house.objects.Remove(tile);
-			foreach (Vector2 tile in new[] { cellarOrigin, cellarFuel, cellarSign })
+			foreach (Vector2 tile in new[] { cellarOrigin, cellarChest, cellarSign })
 				cellar.objects.Remove(tile);
 			this.MachineManager.QueueReload([house, cellar]);
 			this.MachineManager.ReloadQueuedLocations();
@@ -1115,7 +1115,7 @@ public class WelraRixApi : IWelraRixApi
 
 	/// <summary>
 	/// On the outdoor farm, no machine group may form. A sender/receiver pair must still move the
-	/// one fruit from the input chest to the chest two tiles away.
+	/// one fruit from the input chest to the chest three tiles away.
 	/// </summary>
 	private void ValidateOutdoorAutomationBoundary()
 	{
@@ -1123,25 +1123,25 @@ public class WelraRixApi : IWelraRixApi
 		Vector2 strip = FindUnusedStrip(farm, 5);
 		Vector2 sender = strip + new Vector2(1, 0);
 		Vector2 receiver = strip + new Vector2(2, 0);
-		Vector2 machineChest = strip + new Vector2(3, 0);
+		Vector2 outputChestTile = strip + new Vector2(3, 0);
 		Vector2 ignoredTile = strip + new Vector2(4, 0);
 		var originalObjects = new Dictionary<Vector2, StardewValley.Object?>();
-		foreach (Vector2 tile in new[] { strip, sender, receiver, machineChest, ignoredTile })
+		foreach (Vector2 tile in new[] { strip, sender, receiver, outputChestTile, ignoredTile })
 			originalObjects[tile] = farm.objects.TryGetValue(tile, out StardewValley.Object? value) ? value : null;
 
 		try
 		{
 			var inputChest = new Chest(true, strip, "130");
 			inputChest.addItem(ItemRegistry.Create("(O)613"));
-			var outputChest = new Chest(true, machineChest, "130");
+			var outputChest = new Chest(true, outputChestTile, "130");
 			var senderObject = ItemRegistry.Create<StardewValley.Object>("(BC)garnovex.WelraRix_Relay");
 			var receiverObject = ItemRegistry.Create<StardewValley.Object>("(BC)garnovex.WelraRix_Relay");
-			var ignoredFurniture = ItemRegistry.Create<StardewValley.Object>("(BC)12");
+			var ignoredMachine = ItemRegistry.Create<StardewValley.Object>("(BC)12");
 			farm.objects[strip] = inputChest;
 			farm.objects[sender] = senderObject;
 			farm.objects[receiver] = receiverObject;
-			farm.objects[machineChest] = outputChest;
-			farm.objects[ignoredTile] = ignoredFurniture;
+			farm.objects[outputChestTile] = outputChest;
+			farm.objects[ignoredTile] = ignoredMachine;
 			long ownerId = Game1.player.UniqueMultiplayerID;
 			this.RelayManager.ConfigureDevice(farm, sender, RelayDeviceRole.Sender, RelayChannel.White, RelayDirection.Left, ownerId);
 			this.RelayManager.ConfigureDevice(farm, receiver, RelayDeviceRole.Receiver, RelayChannel.White, RelayDirection.Right, ownerId);
@@ -1284,7 +1284,7 @@ public class WelraRixApi : IWelraRixApi
 			this.RelayManager.ConfigureDevice(location, orangeReceiver, RelayDeviceRole.Receiver, RelayChannel.Orange, RelayDirection.Down, ownerId);
 			this.RelayManager.TransferAll();
 
-			// When the breaker trips, the 7 Hops and 5 ore must still be in the source chest.
+			// When the breaker trips, the 7 Hops and 5 parsnips must still be in the source chest.
 			this.LogisticsCircuitBreakerTripped = this.RelayManager.IsOwnerDisabled(ownerId)
 				&& ChestCount(sourceChestObject, "(O)304") == 7
 				&& ChestCount(sourceChestObject, "(O)24") == 5;
