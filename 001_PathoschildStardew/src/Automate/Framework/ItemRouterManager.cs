@@ -94,10 +94,10 @@ namespace Pathoschild.Stardew.Automate.Framework
             var candidates = new List<RelayDirection>();
             foreach (RelayDirection candidate in Enum.GetValues<RelayDirection>())
             {
-                var offset = routerTile + NetworkRelayManager.GetOffset(candidate);
+                var neighbourTile = routerTile + NetworkRelayManager.GetOffset(candidate);
                 // A neighbour qualifies only when its direction is the opposite of the side being
                 // tested, so the receiver points into the router.
-                if (location.Objects.TryGetValue(offset, out Object value)
+                if (location.Objects.TryGetValue(neighbourTile, out Object value)
                     && NetworkRelayContract.IsDevice(value.QualifiedItemId)
                     && NetworkRelayContract.IsConfigured(value.modData)
                     && NetworkRelayContract.ReadOwnerId(value.modData) == ownerId

@@ -382,9 +382,9 @@ internal sealed class ItemRouterMenu : IClickableMenu
         this.ContentBounds = new Rectangle(this.xPositionOnScreen + 24, this.yPositionOnScreen + 24, this.width - 48, this.height - 48);
         // Header tiles start 170 pixels in, after their labels. At full width the content is 952
         // wide, so each input tile is (952 - 8 - 170 - 24) / 4 = 187 pixels.
-        int routeLabel = ContentBounds.X + 170, gap = Padding, tileWidth = Math.Max(52, (ContentBounds.Right - Padding - routeLabel - gap * 3) / 4), tabWidth = Math.Max(52, (ContentBounds.Right - Padding - routeLabel - gap * 2) / 3);
-        for (int index = 0; index < 4; index++) this.InputBounds[index] = new Rectangle(routeLabel + index * (tileWidth + gap), ContentBounds.Y + RowHeight, tileWidth, 42);
-        for (int index = 0; index < 3; index++) this.DefaultBounds[index] = new Rectangle(routeLabel + index * (tabWidth + gap), ContentBounds.Y + 108, tabWidth, 42);
+        int headerLeft = ContentBounds.X + 170, gap = Padding, tileWidth = Math.Max(52, (ContentBounds.Right - Padding - headerLeft - gap * 3) / 4), outputTileWidth = Math.Max(52, (ContentBounds.Right - Padding - headerLeft - gap * 2) / 3);
+        for (int index = 0; index < 4; index++) this.InputBounds[index] = new Rectangle(headerLeft + index * (tileWidth + gap), ContentBounds.Y + RowHeight, tileWidth, 42);
+        for (int index = 0; index < 3; index++) this.DefaultBounds[index] = new Rectangle(headerLeft + index * (outputTileWidth + gap), ContentBounds.Y + 108, outputTileWidth, 42);
 
         int y = ContentBounds.Y + 158;
         int halfWidth = (ContentBounds.Width - Padding * 3) / 2;

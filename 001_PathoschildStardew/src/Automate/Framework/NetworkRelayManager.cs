@@ -121,7 +121,7 @@ internal sealed class NetworkRelayManager
 
 	/// <summary>The independent authority and radio frequency of a relay network.</summary>
 	/// <param name="OwnerId">The player whose relays may connect.</param>
-	/// <param name="Channel">The one-of-five radio channel.</param>
+	/// <param name="Channel">The one-of-eight radio channel.</param>
 	private readonly record struct RelayNetwork(long OwnerId, RelayChannel Channel);
 
 	/// <summary>A unique physical destination in the lossless server route topology.</summary>
@@ -173,7 +173,7 @@ internal sealed class NetworkRelayManager
 
         /// <summary>Construct an instance.</summary>
         /// <param name="factory">The automation target lookup.</param>
-        /// <param name="machines">Used to find compatible Pipes and Machine Pipes.</param>
+        /// <param name="machines">Used to find the Fjord Pathway inputs.</param>
         /// <param name="routers">Routes a transferred stack through Fjord Router filters.</param>
         /// <param name="helper">The Stardew modding API.</param>
         public NetworkRelayManager(IAutomationFactory factory, MachineManager machines, ItemRouterManager routers, IModHelper helper)
@@ -697,8 +697,8 @@ internal sealed class NetworkRelayManager
 		EnsureInstanceId(device, newlyPlaced);
 		bool locked = LogisticsRemovalPolicy.NormalizeLocked(newlyPlaced, LogisticsSafetyContract.IsRemovalLocked(device.modData));
 		if (newlyPlaced)
-			device.modData.Remove("garnovex.WelraRix/RemovalLocked");
-		device.modData.Remove("garnovex.WelraRix/RemovalAllowed");
+			device.modData.Remove(LogisticsSafetyContract.RemovalLockedKey);
+		device.modData.Remove(LogisticsSafetyContract.LegacyRemovalAllowedKey);
 		device.bigCraftable.Value = true;
 		device.Fragility = LogisticsRemovalPolicy.GetFragility(locked);
 		// A device that is already configured keeps its settings; only the lock and fragility

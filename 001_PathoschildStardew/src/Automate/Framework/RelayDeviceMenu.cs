@@ -101,7 +101,7 @@ internal sealed class RelayDeviceMenu : IClickableMenu
                 DrawBorder(batch, bounds, Color.White, 2);
         }
         // Role 0 shows the sender text; any other role shows the receiver text.
-        DrawCentered(batch, (int)this.Role == 0 ? RelaySenderDescription : RelayReceiverDescription, new Rectangle(xPositionOnScreen, yPositionOnScreen + 166, width, 28), StardewValley.Game1.smallFont, StardewValley.Game1.textColor);
+        DrawCentered(batch, this.Role == RelayDeviceRole.Sender ? RelaySenderDescription : RelayReceiverDescription, new Rectangle(xPositionOnScreen, yPositionOnScreen + 166, width, 28), StardewValley.Game1.smallFont, StardewValley.Game1.textColor);
 
         DrawCentered(batch, this.RelayColorChannel, new Rectangle(this.xPositionOnScreen, this.yPositionOnScreen + 192, this.width, 34), Game1.smallFont, Game1.textColor);
         for (int i = 0; i < this.ChannelBounds.Length; i++)
@@ -368,15 +368,15 @@ internal sealed class RelayDeviceMenu : IClickableMenu
     private void UpdateLayout()
     {
         // Channel swatches are 76 wide on a 94 step, so four of them span 3 * 94 + 76 = 358.
-        const int TargetGroupWidth = 4 * 94 - (ChoiceSize - 58);
+        const int ChannelGroupWidth = 4 * 94 - (ChoiceSize - 58);
         const int DirectionWidth = 4 * 126 + 3 * 12;
         // Two 220-wide role buttons with an 18 gap span 458 and are centred in the panel.
         int roleLeft = xPositionOnScreen + (width - 2 * 220 - 18) / 2;
         for (int i = 0; i < this.RoleBounds.Length; i++)
             this.RoleBounds[i] = new Rectangle(roleLeft + i * 238, this.yPositionOnScreen + 110, 220, 50);
-        int targetLeft = this.xPositionOnScreen + (this.width - TargetGroupWidth) / 2;
+        int channelLeft = this.xPositionOnScreen + (this.width - ChannelGroupWidth) / 2;
         for (int i = 0; i < this.ChannelBounds.Length; i++)
-            this.ChannelBounds[i] = new Rectangle(targetLeft + i % 4 * 94, this.yPositionOnScreen + 228 + i / 4 * 82, ChoiceSize, ChoiceSize);
+            this.ChannelBounds[i] = new Rectangle(channelLeft + i % 4 * 94, this.yPositionOnScreen + 228 + i / 4 * 82, ChoiceSize, ChoiceSize);
         int directionLeft = this.xPositionOnScreen + (this.width - DirectionWidth) / 2;
         for (int i = 0; i < this.DirectionBounds.Length; i++)
             this.DirectionBounds[i] = new Rectangle(directionLeft + i * 138, this.yPositionOnScreen + 424, 126, 52);

@@ -11,7 +11,7 @@ internal static class RouterPlacementPolicy
     /// </summary>
     public static int? SelectAutomaticInput(IEnumerable<int> candidates)
     {
-        int[] outputs = candidates.Distinct().ToArray();
-        return outputs.Length == 1 ? outputs[0] : null;
+        int[] distinctCandidates = candidates.Distinct().ToArray();
+        return distinctCandidates.Length == 1 ? distinctCandidates[0] : null;
     }
 }

@@ -24,13 +24,13 @@ internal static class TransferRouteGraphPolicy
         where TNode : notnull
     {
         Dictionary<TNode, VisitState> states = new();
-        Dictionary<TNode, int> longestPath = new();
+        Dictionary<TNode, int> longestPaths = new();
         // This is shared across all roots. Nodes already Complete don't count again, so the budget
         // caps the work for the whole graph.
         int visited = 0;
         foreach (TNode node in edges.Keys.Concat(edges.Values.SelectMany(nodes => nodes)).Distinct())
         {
-            RouteSafetyResult result = Visit(node, edges, states, longestPath, maximumHops, maximumVisitedNodes, ref visited, out int _);
+            RouteSafetyResult result = Visit(node, edges, states, longestPaths, maximumHops, maximumVisitedNodes, ref visited, out int _);
             if (result != RouteSafetyResult.Safe)
                 return result;
         }

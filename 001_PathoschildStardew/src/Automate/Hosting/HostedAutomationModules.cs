@@ -148,8 +148,8 @@ internal sealed class HostedAutomationModules
         // The handler searches every module folder, so one plug-in's dependency can live under
         // another module's folder. When several folders hold a matching file name, the first one
         // enumerated is loaded.
-        string? assembly = PackageFiles.EnumerateFiles(Path.Combine(Helper.DirectoryPath, "modules"), name.Name + ".dll", SearchOption.AllDirectories).FirstOrDefault();
-        return assembly == null ? null : PackageFiles.LoadAssembly(assembly);
+        string? assemblyPath = PackageFiles.EnumerateFiles(Path.Combine(Helper.DirectoryPath, "modules"), name.Name + ".dll", SearchOption.AllDirectories).FirstOrDefault();
+        return assemblyPath == null ? null : PackageFiles.LoadAssembly(assemblyPath);
     }
 
     private static void SetModProperty(Mod module, string name, object value)

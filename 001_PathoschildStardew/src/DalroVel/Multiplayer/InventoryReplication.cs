@@ -49,7 +49,7 @@ internal static class InventoryReplication
         {
             return Game1.player?.team is not null &&
                    IsSettled(Game1.player.team.useSeparateWallets) &&
-                   IsSettled((INetSerializable)chest.separateWalletItems);
+                   IsSettled(chest.separateWalletItems);
         }
 
         return true;
