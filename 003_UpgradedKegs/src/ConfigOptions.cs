@@ -3,16 +3,16 @@ using StardewModdingAPI;
 
 namespace UpgradedKegs
 {
-    public class Other
+    public class ConfigOptions
     {
         /// <summary>
         /// Returns the stored string for a config property name, or an empty string when no such
         /// property exists.
         /// </summary>
-        public static string ConfigValue(string input2)
+        public static string ConfigValue(string propertyName)
         {
-            if (ModEntry.Options.ContainsKey(input2))
-                return ModEntry.Options[input2];
+            if (ModEntry.Options.ContainsKey(propertyName))
+                return ModEntry.Options[propertyName];
             return string.Empty;
         }
     }

@@ -3,7 +3,6 @@ namespace UpgradedKegs;
 using StardewModdingAPI;
 using StardewValley;
 using StardewValley.GameData.Machines;
-using QoLItemRegistry = StardewValley.ItemRegistry;
 
 /// <summary>Provides optional QA-only directional hoppers and an upgraded-keg validation loadout.</summary>
 public sealed class LogisticsValidationApi
@@ -58,7 +57,7 @@ public sealed class LogisticsValidationApi
         // Preflight only reports; it gives no items and does not depend on Setup.
         bool hoppersLoaded = this.helper.ModRegistry.IsLoaded("Lanlarex.RotatableHoppers");
         bool qolLoaded = this.helper.ModRegistry.IsLoaded("garnovex.FjordQoL");
-        string[] missingLoadoutItems = ValidationLoadout.Select(entry => entry.ItemId).Where(id => !QoLItemRegistry.Exists(id)).ToArray();
+        string[] missingLoadoutItems = ValidationLoadout.Select(entry => entry.ItemId).Where(id => !ItemRegistry.Exists(id)).ToArray();
         bool ready = Context.IsWorldReady && hoppersLoaded && qolLoaded && missingLoadoutItems.Length == 0;
         return new Dictionary<string, string>
         {
@@ -182,7 +181,7 @@ public sealed class LogisticsValidationApi
     /// </summary>
     private static void EnsureInventoryQuantity(string itemId, int targetQuantity)
     {
-        if (!QoLItemRegistry.Exists(itemId))
+        if (!ItemRegistry.Exists(itemId))
         {
             throw new InvalidOperationException($"The validation loadout item {itemId} isn't registered.");
         }
@@ -190,7 +189,7 @@ public sealed class LogisticsValidationApi
         int missing = targetQuantity - CountInInventory(itemId);
         while (missing > 0)
         {
-            Item item = QoLItemRegistry.Create(itemId);
+            Item item = ItemRegistry.Create(itemId);
             // Items are added in pieces no larger than one stack, so each add targets a single
             // slot.
             int portion = Math.Min(missing, item.maximumStackSize());
@@ -219,6 +218,6 @@ public sealed class LogisticsValidationApi
 
     private static string DescribeValidationLoadout()
     {
-        return string.Join(", ", ValidationLoadout.Select(entry => $"{entry.Quantity}x {QoLItemRegistry.GetDataOrErrorItem(entry.ItemId).DisplayName}"));
+        return string.Join(", ", ValidationLoadout.Select(entry => $"{entry.Quantity}x {ItemRegistry.GetDataOrErrorItem(entry.ItemId).DisplayName}"));
     }
 }

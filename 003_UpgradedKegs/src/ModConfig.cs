@@ -21,7 +21,7 @@ public sealed class ModConfig
     public string PrismaticKegRecipe { get; set; }= "(BC)garnovex.WelraRix.Machines_Keg-Iridium 2";
 
     /// <summary>
-    /// Recipe prices double each tier up to gold, then double again, and each keg costs twice its
+    /// Recipe prices rise 2.5x from copper to iron, then double each tier, and each keg costs twice its
     /// recipe.
     /// </summary>
     public int CopperKegRecipePrice {get; set; } = 20000;

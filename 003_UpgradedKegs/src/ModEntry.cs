@@ -23,7 +23,7 @@ namespace UpgradedKegs
         public ModConfig Config;
         public static IModHelper SHelper { get; private set; }
 
-        internal static string input2;
+        internal static string lastRequestedPropertyName;
 
         public override void Entry(IModHelper helper)
         {
@@ -369,7 +369,7 @@ namespace UpgradedKegs
         /// Low event priority plus the Late edit priority below let other mods add or edit the keg
         /// machines first, so those entries exist when they are rescaled.
         /// </summary>
-        [EventPriority(unchecked((EventPriority)(-1000)))]
+        [EventPriority(EventPriority.Low)]
         private void OnAssetRequested(object sender, AssetRequestedEventArgs e)
         {
             // Only the machine data asset is edited; every other asset passes through untouched.

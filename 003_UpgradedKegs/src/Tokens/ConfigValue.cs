@@ -34,11 +34,11 @@ namespace UpgradedKegs.Tokens {
         }
 
         /// <summary>
-        /// Records the last requested name in ModEntry.input2. An unknown name yields a single
+        /// Records the last requested name in ModEntry.lastRequestedPropertyName. An unknown name yields a single
         /// empty string, never zero values.
         /// </summary>
         public IEnumerable<string> GetValues(string input) {
-            ModEntry.input2 = input;
+            ModEntry.lastRequestedPropertyName = input;
             yield return ModEntry.Options.GetValueOrDefault(input) ?? string.Empty;
         }
     }
