@@ -17,7 +17,7 @@ using SObject = StardewValley.Object;
 
 namespace WelraRix.Tests;
 
-/// <summary>The parent mod's jobs (design §7), driven as the program drives them. Area: farmhouse, cellar, farm x &lt; 40.</summary>
+/// <summary>The parent mod's jobs, driven as the program drives them. Area: farmhouse, cellar, farm x &lt; 40.</summary>
 [Collection("game")]
 public class WelraRixJobTests(GameFixture game)
 {
